@@ -32,19 +32,19 @@ namespace ConvertMfgReports
 		private bool    _bNoUI;
 
 		[DllImport("user32.dll", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Auto)]
-		static extern int GetWindowTextLength(IntPtr hWnd);
+		internal static extern int GetWindowTextLength(IntPtr hWnd);
  
 		[DllImport("user32.dll", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Auto)]
-		static extern int GetWindowText(IntPtr hWnd, [Out()] System.Text.StringBuilder lpString, int nMaxCount);
+		internal static extern int GetWindowText(IntPtr hWnd, [Out()] System.Text.StringBuilder lpString, int nMaxCount);
 		
 		[DllImport("user32.dll")]
-		static extern bool SetDlgItemText(IntPtr hDlg, int nIDDlgItem, string lpString);
+		internal static extern bool SetDlgItemText(IntPtr hDlg, int nIDDlgItem, string lpString);
 
 		[DllImport("user32.dll",SetLastError=true, CharSet=CharSet.Auto)]
-		static extern IntPtr SendMessage(IntPtr hWnd,uint Msg,int wParam,IntPtr lParam);
+		internal static extern IntPtr SendMessage(IntPtr hWnd,uint Msg,int wParam,IntPtr lParam);
 	
 		[DllImport("user32.dll")]
-		static extern IntPtr GetDlgItem(IntPtr hDlg, int nIDDlgItem); 
+		internal static extern IntPtr GetDlgItem(IntPtr hDlg, int nIDDlgItem); 
 
 		[DllImport("user32.dll")]
 		public static extern int EnumWindows(CallBackPtr callPtr, int lPar);

@@ -50,7 +50,7 @@ namespace ConvertMfgReports
     /// </summary>
     private SingleProgress _ProgressWin;
     /// <summary>
-    /// Last conversion message. The worker writes it and the progress handler shows it.
+    /// Last conversion message. The worker writes it and reports it to the progress handler.
     /// </summary>
     private string _Result;
     
@@ -377,7 +377,7 @@ namespace ConvertMfgReports
           pwThread.Start();
         }
 
-      // The count is taken once. Items are rewritten in place but keep their checked state, so
+      // The count is taken once. Items are rewritten in place and checked again, so
       // CheckedIndices[i] keeps naming the same entry.
       int NumSelectedItems = reportList.CheckedItems.Count;
       using (TextWriter ReportTypeFile = new StreamWriter(txtPath.Text + "\\ReportType.csv", true))
@@ -403,12 +403,16 @@ namespace ConvertMfgReports
               {
               path = path.Substring(11);
               }
-            // This runs before DoConvert, so the type is recorded even when conversion fails.
-            OutputReportType(ReportTypeFile, path);
+            // This runs before DoConvert, so the type is recorded even when conversion fails. A
+            // missing file has no type, and DoConvert reports it.
+            if (File.Exists(path))
+              OutputReportType(ReportTypeFile, path);
             string result = DoConvert(path, _Username, _Password);
             // update the list.
-            reportList.Items[reportList.CheckedIndices[i]] = result;
-            reportList.SetSelected(reportList.CheckedIndices[i], true);
+            int index = reportList.CheckedIndices[i];
+            reportList.Items[index] = result;
+            reportList.SetItemChecked(index, true);
+            reportList.SetSelected(index, true);
             logFile.WriteLine(result);
             progressBar1.Value += 1;
             // The loop runs on the UI thread. DoEvents lets the list and bar repaint, and the
@@ -423,7 +427,7 @@ namespace ConvertMfgReports
           cmdConvert.Visible = true;
           }
         }
-      if (pwThread.ThreadState == System.Threading.ThreadState.Running)
+      if (pwThread.IsAlive)
         { 
           pswd.Stop(); 
         pwThread.Join();
@@ -640,8 +644,9 @@ namespace ConvertMfgReports
         if (!path.StartsWith("/U") && !path.StartsWith("/P") && Path.GetExtension(path) != ".scc")
           {
             _Result = DoConvert(path, _Username, _Password);
-            // The percentage is unused, because ProgressChanged reads _Result instead.
-            RunConverts.ReportProgress(0);
+            // The percentage is unused. Each result goes with its own report, because the worker
+            // may overwrite _Result before ProgressChanged runs.
+            RunConverts.ReportProgress(0, _Result);
           }
         }
       }
@@ -649,15 +654,15 @@ namespace ConvertMfgReports
     private void RunConverts_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
       {
       // now close the form
-      MethodInvoker closeForm = _ProgressWin.Close;
-      // Invoke runs Close on the dialog's thread, and closing the dialog ends ShowDialog in the
-      // constructor.
+      MethodInvoker closeForm = delegate { _ProgressWin.DialogResult = DialogResult.OK; };
+      // Invoke sets the result on the dialog's thread, which ends ShowDialog in the constructor
+      // even from inside an open message box's loop, where Close would leave it open.
       _ProgressWin.Invoke(closeForm);
       }
 
     private void RunConverts_ProgressChanged(object sender, ProgressChangedEventArgs e)
       {
-      MessageBox.Show(this, _Result);
+      MessageBox.Show(this, (string)e.UserState);
       }
 
     /// <summary>
