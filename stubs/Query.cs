@@ -40,7 +40,6 @@ namespace Sage.Query.Engine.Model
 {
     public class RegisteredDataSource
     {
-        public string Name { get; set; }
         public object Configuration { get; set; }
     }
 
@@ -61,7 +60,7 @@ namespace Sage.Query.Engine.Model
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Key))
             {
                 object configuration = key == null ? null : key.GetValue(name);
-                return configuration == null ? null : new RegisteredDataSource { Name = name, Configuration = configuration };
+                return configuration == null ? null : new RegisteredDataSource { Configuration = configuration };
             }
         }
 

@@ -27,7 +27,7 @@ namespace Sage.Reporting.Model
     [Flags]
     public enum ReportFlags { EmbedData = 1, ReportDesignerConversion = 2 }
 
-    public enum VariableFunction { None, Sum, Count, Average, Minimum, Maximum }
+    public enum VariableFunction { None, Sum }
 
     public enum BetweenCriterionType { Default, Range }
 
@@ -198,25 +198,25 @@ namespace Sage.Reporting.Conversion
                 page.Sections.Add(section = new Section { FilterExpression = filter });
                 return section;
             };
+            Func<IReportElements> elements = () => (section ?? newSection("")).Elements;
             foreach (string line in Encoding.UTF8.GetString(data, 9, data.Length - 9).Split('\n'))
             {
                 string[] pair = line.TrimEnd('\r').Split(new[] { '=' }, 2);
                 string value = pair.Length > 1 ? pair[1] : "";
                 string[] parts = value.Split(new[] { '|' }, pair[0] == "Variable" ? 3 : 2);
                 Func<int, string> part = i => i < parts.Length ? parts[i] : "";
-                IReportElements elements = pair[0] == "Variable" || pair[0] == "Expression" || pair[0] == "Textbox" ? (section ?? newSection("")).Elements : null;
                 switch (pair[0])
                 {
                     case "DataObject": report.DataObject = value; break;
                     case "Filter": report.FilterExpression = value; break;
                     case "Sorts": report.Sorts = value; break;
                     case "Criterion": report.Criteria.Add(new Criterion { Name = part(0), DefaultValue = part(1) }); break;
-                    case "Between": report.Criteria.Add(new Criterion { Name = value, DefaultValue = new BetweenCriterionValue { Type = BetweenCriterionType.Range } }); break;
+                    case "Between": report.Criteria.Add(new Criterion { Name = part(0), DefaultValue = new BetweenCriterionValue { Type = BetweenCriterionType.Range } }); break;
                     case "Page": report.Pages.Add(page = new Page()); section = null; break;
                     case "Section": newSection(value); break;
-                    case "Variable": elements.Add(new Variable { Name = part(0), Function = (VariableFunction)Enum.Parse(typeof(VariableFunction), part(1)), Expression = part(2) }); break;
-                    case "Expression": elements.Add(new ExpressionElement { Name = part(0), Expression = part(1) }); break;
-                    case "Textbox": elements.Add(new Textbox { Name = part(0), ConditionalFormatting = part(1) }); break;
+                    case "Variable": elements().Add(new Variable { Name = part(0), Function = (VariableFunction)Enum.Parse(typeof(VariableFunction), part(1)), Expression = part(2) }); break;
+                    case "Expression": elements().Add(new ExpressionElement { Name = part(0), Expression = part(1) }); break;
+                    case "Textbox": elements().Add(new Textbox { Name = part(0), ConditionalFormatting = part(1) }); break;
                 }
             }
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Xunit;
 
 // The forms, the registry and the working folder are shared by the whole process.
@@ -13,6 +12,7 @@ namespace Tests
 {
     static class Support
     {
+        // Keys under HKEY_CURRENT_USER, which the test host keeps in a HOME of its own (test.runsettings).
         public const string ProgramKey = @"SOFTWARE\Sage\Line 50 Manufacturing\Company";
         public const string DataSourceKey = @"Software\ReportingEngine\DataSources";
 
@@ -31,31 +31,9 @@ namespace Tests
             return dir;
         }
 
-        /// <summary>Sets (or, for null, deletes) a value under HKEY_CURRENT_USER until disposed.</summary>
-        public static IDisposable Registered(string key, string name, string value)
-        {
-            RegistryKey k = Registry.CurrentUser.CreateSubKey(key);
-            object old = k.GetValue(name);
-            Action<object> set = v => { if (v == null) k.DeleteValue(name, false); else k.SetValue(name, v); };
-            set(value);
-            return new Undo(() => { set(old); k.Close(); });
-        }
-
-        class Undo : IDisposable
-        {
-            readonly Action _undo;
-            public Undo(Action undo) { _undo = undo; }
-            public void Dispose() { _undo(); }
-        }
-
         public static T Get<T>(object o, string field)
         {
             return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
-        public static object Call(object o, string method, params object[] args)
-        {
-            return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
         }
 
         /// <summary>Lets the form's timers and messages run for a while, as its message loop would.</summary>
