@@ -246,13 +246,16 @@ namespace Sage.Reporting.Conversion
             return report;
         }
 
-        /// <summary>Each public class in the program's folder that implements IReportConverter, found once.</summary>
+        /// <summary>
+        /// Each public class that implements IReportConverter in the program's folder, where the build puts
+        /// this engine beside the plug-ins, found once.
+        /// </summary>
         private static List<IReportConverter> Converters()
         {
             if (_converters == null)
             {
                 List<IReportConverter> converters = new List<IReportConverter>();
-                foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
+                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(ReportReader).Assembly.Location), "*.dll"))
                 {
                     Type[] types;
                     try
