@@ -99,7 +99,7 @@ namespace Tests
                 CheckedListBox list = Get<CheckedListBox>(form, "reportList");
                 File.Delete(Path.Combine(dir, "d.slb"));
                 Get<Button>(form, "cmdSelectAll").PerformClick();
-                string[] threads = Directory.GetDirectories("/proc/self/task");
+                string[] threads = Threads();
                 Get<Button>(form, "cmdConvert").PerformClick();
 
                 Assert.Equal(new[] { "Converted: " + dir + "/a.srt", "Converted: " + dir + "/b.sly", "Conversion failed: " + dir + "/c.slt", "Unable to find report file: " + dir + "/d.slb" },
@@ -111,10 +111,15 @@ namespace Tests
                 // The registered credentials were used, and their helper thread was stopped.
                 Assert.Equal("MANAGER", Get<string>(form, "_Username"));
                 Assert.Equal("secret", Get<string>(form, "_Password"));
-                for (int i = 0; i < 100 && Directory.GetDirectories("/proc/self/task").Except(threads).Any(); i++)
-                    Thread.Sleep(20);
-                Assert.Empty(Directory.GetDirectories("/proc/self/task").Except(threads));
+                NoThreadsBeyond(threads);
                 Assert.True(Get<Button>(form, "cmdConvert").Visible && Get<Button>(form, "cmdConvert").Enabled);
+
+                // A folder that can't take the log fails the click, but the helper thread still ends
+                // and the window stays usable.
+                Get<TextBox>(form, "txtPath").Text = dir + "/missing";
+                Assert.Throws<DirectoryNotFoundException>(() => Get<Button>(form, "cmdConvert").PerformClick());
+                NoThreadsBeyond(threads);
+                Assert.True(Get<Button>(form, "cmdConvert").Enabled);
             }
             DataSource(null);
         }
@@ -221,6 +226,13 @@ namespace Tests
             progress.Path = dir + "/none.srt";
             Assert.False(progress.Convert(log));
             Assert.Equal(dir + "/a.srt: Converted\n" + dir + "/b.srt: Conversion failed\n", log.ToString());
+
+            // A writer that fails ends the run, and its helper thread with it.
+            progress.Path = dir + "/a.srt";
+            string[] threads = Threads();
+            log.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => progress.Convert(log));
+            NoThreadsBeyond(threads);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,6 +35,19 @@ namespace Tests
         public static T Get<T>(object o, string field)
         {
             return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        public static string[] Threads()
+        {
+            return Directory.GetDirectories("/proc/self/task");
+        }
+
+        /// <summary>Fails when a thread started since the snapshot is still alive 2 s later.</summary>
+        public static void NoThreadsBeyond(string[] threads)
+        {
+            for (int i = 0; i < 100 && Threads().Except(threads).Any(); i++)
+                Thread.Sleep(20);
+            Assert.Empty(Threads().Except(threads));
         }
 
         /// <summary>Lets the form's timers and messages run for a while, as its message loop would.</summary>

@@ -199,12 +199,12 @@ namespace ConvertMfgReports
 		}
 
 		/// <summary>
-		/// Without a log writer the no-UI path has nowhere to report, since that mode writes
-		/// results only to LogFile.
+		/// Without a log writer the no-UI results, which that mode writes only to LogFile, are
+		/// discarded.
 		/// </summary>
 		public bool Convert()
 		{
-			return Convert(null);
+			return Convert(TextWriter.Null);
 		}
 
 		/// <summary>
@@ -253,38 +253,43 @@ namespace ConvertMfgReports
 			Thread t = new Thread(new ThreadStart(EnterUsernamePassword));
 			t.Start();
 
-			if (!_bNoUI)
+			try
 			{
-				foreach (string Filename in FileList)
+				if (!_bNoUI)
 				{
-					ReportsConverted++;
-					ConvertReport(Filename, LogFile);
-					// Cancel is checked only between files, so the current file always finishes
-					// first. The flag is reset so a later run does not stop at once.
-					if (_bCancelling == true)
+					foreach (string Filename in FileList)
 					{
-						lStatus.Text = "Cancelled...";
-						_bCancelling = false;
-						break;
+						ReportsConverted++;
+						ConvertReport(Filename, LogFile);
+						// Cancel is checked only between files, so the current file always finishes
+						// first. The flag is reset so a later run does not stop at once.
+						if (_bCancelling == true)
+						{
+							lStatus.Text = "Cancelled...";
+							_bCancelling = false;
+							break;
+						}
+
+						lProgress.Text = ReportsConverted.ToString() + " of " + _ReportCount.ToString();
+						progressBar1.Value = ReportsConverted;
+
+						// Pumps messages so the Cancel click is handled while this loop runs on the UI
+						// thread.
+						Application.DoEvents();
 					}
-
-					lProgress.Text = ReportsConverted.ToString() + " of " + _ReportCount.ToString();
-					progressBar1.Value = ReportsConverted;
-
-					// Pumps messages so the Cancel click is handled while this loop runs on the UI
-					// thread.
-					Application.DoEvents();
+				}
+				else
+				{
+					ConvertReport(_Path, LogFile);
 				}
 			}
-			else
+			finally
 			{
-				ConvertReport(_Path, LogFile);
+				// The flag is cleared before Join because the helper thread loops until it drops; in
+				// the other order Join would never return. Both run even when a conversion throws.
+				_bRunning = false;
+				t.Join();
 			}
-
-			// The flag is cleared before Join because the helper thread loops until it drops; in
-			// the other order Join would never return.
-			_bRunning = false;
-			t.Join();
 
 			if ( !_bNoUI )
 			{
@@ -476,18 +481,19 @@ namespace ConvertMfgReports
 			}
 		}
 
-		public static bool CheckWindow(IntPtr hWnd, int lParam)
+		public bool CheckWindow(IntPtr hWnd, int lParam)
 		{
 			int length = GetWindowTextLength(hWnd);
 			// The extra character makes room for the terminating null that GetWindowText writes.
 			System.Text.StringBuilder sb = new System.Text.StringBuilder(length + 1);
 			GetWindowText(hWnd, sb, sb.Capacity);
  
-			// Returning false stops EnumWindows once the dialog has been filled.
+			// Returning false stops EnumWindows once the dialog has been filled. Without a
+			// username set, the MANAGER account with an empty password is entered.
 			if (sb.ToString().StartsWith("Sage Line 50") && sb.ToString().EndsWith("ODBC Connect"))
 			{
-				SetDlgItemText(hWnd, 402, "MANAGER");
-				SetDlgItemText(hWnd, 403, "");
+				SetDlgItemText(hWnd, 402, _username ?? "MANAGER");
+				SetDlgItemText(hWnd, 403, _password ?? "");
 
 				// 0x0111 is WM_COMMAND with control id 1, which acts as a click on that button.
 				SendMessage(hWnd, 0x0111, 1, GetDlgItem(hWnd, 1));

@@ -377,67 +377,74 @@ namespace ConvertMfgReports
           pwThread.Start();
         }
 
-      // The count is taken once. Items are rewritten in place and checked again, so
-      // CheckedIndices[i] keeps naming the same entry.
-      int NumSelectedItems = reportList.CheckedItems.Count;
-      using (TextWriter ReportTypeFile = new StreamWriter(txtPath.Text + "\\ReportType.csv", true))
+      try
         {
-        using (TextWriter logFile = new StreamWriter(txtPath.Text + "\\Convert.log", true))
+        // The count is taken once. Items are rewritten in place and checked again, so
+        // CheckedIndices[i] keeps naming the same entry.
+        int NumSelectedItems = reportList.CheckedItems.Count;
+        using (TextWriter ReportTypeFile = new StreamWriter(txtPath.Text + "\\ReportType.csv", true))
           {
-          // The buttons are hidden because the progress bar sits over them.
-          cmdSelectAll.Visible = false;
-          cmdNone.Visible = false;
-          cmdSwap.Visible = false;
-          cmdConvert.Visible = false;
-          progressBar1.Enabled = true;
-          progressBar1.Maximum = NumSelectedItems;
-          progressBar1.Value = 0;
-          progressBar1.Visible = true;
-
-          for (int i = 0; i < NumSelectedItems; i++)
+          using (TextWriter logFile = new StreamWriter(txtPath.Text + "\\Convert.log", true))
             {
-            string path = reportList.CheckedItems[i].ToString();
-            // Items converted earlier in this session carry the 11-character "Converted: " prefix,
-            // which is removed to recover the path. No other prefix is stripped.
-            if (path.StartsWith("Converted: "))
-              {
-              path = path.Substring(11);
-              }
-            // This runs before DoConvert, so the type is recorded even when conversion fails. A
-            // missing file has no type, and DoConvert reports it.
-            if (File.Exists(path))
-              OutputReportType(ReportTypeFile, path);
-            string result = DoConvert(path, _Username, _Password);
-            // update the list.
-            int index = reportList.CheckedIndices[i];
-            reportList.Items[index] = result;
-            reportList.SetItemChecked(index, true);
-            reportList.SetSelected(index, true);
-            logFile.WriteLine(result);
-            progressBar1.Value += 1;
-            // The loop runs on the UI thread. DoEvents lets the list and bar repaint, and the
-            // disabled controls keep clicks from re-entering.
-            Application.DoEvents();
-            }
+            // The buttons are hidden because the progress bar sits over them.
+            cmdSelectAll.Visible = false;
+            cmdNone.Visible = false;
+            cmdSwap.Visible = false;
+            cmdConvert.Visible = false;
+            progressBar1.Enabled = true;
+            progressBar1.Maximum = NumSelectedItems;
+            progressBar1.Value = 0;
+            progressBar1.Visible = true;
 
-          progressBar1.Visible = false;
-          cmdSelectAll.Visible = true;
-          cmdNone.Visible = true;
-          cmdSwap.Visible = true;
-          cmdConvert.Visible = true;
+            for (int i = 0; i < NumSelectedItems; i++)
+              {
+              string path = reportList.CheckedItems[i].ToString();
+              // Items converted earlier in this session carry the 11-character "Converted: " prefix,
+              // which is removed to recover the path. No other prefix is stripped.
+              if (path.StartsWith("Converted: "))
+                {
+                path = path.Substring(11);
+                }
+              // This runs before DoConvert, so the type is recorded even when conversion fails. A
+              // missing file has no type, and DoConvert reports it.
+              if (File.Exists(path))
+                OutputReportType(ReportTypeFile, path);
+              string result = DoConvert(path, _Username, _Password);
+              // update the list.
+              int index = reportList.CheckedIndices[i];
+              reportList.Items[index] = result;
+              reportList.SetItemChecked(index, true);
+              reportList.SetSelected(index, true);
+              logFile.WriteLine(result);
+              progressBar1.Value += 1;
+              // The loop runs on the UI thread. DoEvents lets the list and bar repaint, and the
+              // disabled controls keep clicks from re-entering.
+              Application.DoEvents();
+              }
+
+            progressBar1.Visible = false;
+            cmdSelectAll.Visible = true;
+            cmdNone.Visible = true;
+            cmdSwap.Visible = true;
+            cmdConvert.Visible = true;
+            }
           }
         }
-      if (pwThread.IsAlive)
-        { 
-          pswd.Stop(); 
-        pwThread.Join();
+      finally
+        {
+        // This runs even when the conversion throws, so the helper thread always ends.
+        if (pwThread.IsAlive)
+          { 
+            pswd.Stop(); 
+          pwThread.Join();
+          }
+
+        // Enable the controls.
+        DisableChildren(false);
+
+        // Remove the wait cursor.
+        Cursor = Cursors.Default;
         }
-
-      // Enable the controls.
-      DisableChildren(false);
-
-      // Remove the wait cursor.
-      Cursor = Cursors.Default;
       }
 
 
@@ -452,6 +459,7 @@ namespace ConvertMfgReports
       //skip first 8 bytes
       rptFile.Seek(8, SeekOrigin.Begin);
       int reportType = rptFile.ReadByte();
+      rptFile.Close();
       // output the directory, file name and report type to the report type file.
       string filename = Path.GetFileName(path);
       string dir = Path.GetDirectoryName(path);
@@ -482,11 +490,11 @@ namespace ConvertMfgReports
     /// </summary>
     private string GetProgramPath()
       {
-      RegistryKey rgstry = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Sage\\Line 50 Manufacturing\\Company");
-      if (rgstry != null)
-        return rgstry.GetValue("ProgramFiles").ToString();
-      else
-        return "";
+      using (RegistryKey rgstry = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Sage\\Line 50 Manufacturing\\Company"))
+        if (rgstry != null)
+          return rgstry.GetValue("ProgramFiles").ToString();
+        else
+          return "";
       }
 
 

@@ -116,10 +116,11 @@ namespace Sage.Reporting.Conversion.GenericRep
                 if(element is IExpression && !String.IsNullOrEmpty(element.Name))
                 {
                     Variable variable = element as Variable;
-                    // A Variable with no function is skipped and keeps its alias. All other named
-                    // expression elements, including Variables that carry a function, are
+                    // A Variable that carries a function (an aggregate such as Sum) is skipped and
+                    // keeps its alias, since its inner expression would lose the aggregation. All
+                    // other named expression elements, including Variables with no function, are
                     // expanded.
-                    if(variable == null || variable.Function != VariableFunction.None)
+                    if(variable == null || variable.Function == VariableFunction.None)
                     {
                         // alias = (expression), must escape name incase of regex (@#"^+?\()
                         string alias = Regex.Escape(element.Name);

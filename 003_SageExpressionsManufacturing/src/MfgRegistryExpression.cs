@@ -11,7 +11,7 @@ namespace Sage.Expressions.Manufacturing
         {
             // A section without a leading backslash gets one so it joins the base path as a
             // subkey.
-            if (section.Substring(0,1) != @"\")
+            if (!section.StartsWith(@"\"))
             {
                 section = @"\" + section;
             }
