@@ -310,7 +310,7 @@ namespace ConvertMfgReports
 			Application.DoEvents();
 
 			string[]	FolderList;
-			string[]	FileListToDelete;
+			string[]	FoundFiles;
 			
 			FolderList = Directory.GetDirectories(path);
 
@@ -324,34 +324,34 @@ namespace ConvertMfgReports
 				}
 			}
 
-			FileListToDelete = Directory.GetFiles(path, "*.srt");
-			foreach (string FileToDelete in FileListToDelete)
+			FoundFiles = Directory.GetFiles(path, "*.srt");
+			foreach (string FoundFile in FoundFiles)
 			{
-				FileList.Add(FileToDelete);
+				FileList.Add(FoundFile);
 			}
 
-			FileListToDelete = Directory.GetFiles(path, "*.sly");
-			foreach (string FileToDelete in FileListToDelete)
+			FoundFiles = Directory.GetFiles(path, "*.sly");
+			foreach (string FoundFile in FoundFiles)
 			{
-				FileList.Add(FileToDelete);
+				FileList.Add(FoundFile);
 			}
 
-			FileListToDelete = Directory.GetFiles(path, "*.slt");
-			foreach (string FileToDelete in FileListToDelete)
+			FoundFiles = Directory.GetFiles(path, "*.slt");
+			foreach (string FoundFile in FoundFiles)
 			{
-				FileList.Add(FileToDelete);
+				FileList.Add(FoundFile);
 			}
 
-			FileListToDelete = Directory.GetFiles(path, "*.slb");
-			foreach (string FileToDelete in FileListToDelete)
+			FoundFiles = Directory.GetFiles(path, "*.slb");
+			foreach (string FoundFile in FoundFiles)
 			{
-				FileList.Add(FileToDelete);
+				FileList.Add(FoundFile);
 			}
 
-			FileListToDelete = Directory.GetFiles(path, "*.stm");
-			foreach (string FileToDelete in FileListToDelete)
+			FoundFiles = Directory.GetFiles(path, "*.stm");
+			foreach (string FoundFile in FoundFiles)
 			{
-				FileList.Add(FileToDelete);
+				FileList.Add(FoundFile);
 			}
 		}
 

@@ -199,7 +199,7 @@ namespace ConvertMfgReports
       // RunConverts
       // 
       this.RunConverts.WorkerReportsProgress = true;
-      this.RunConverts.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
+      this.RunConverts.DoWork += new System.ComponentModel.DoWorkEventHandler(this.RunConverts_DoWork);
       this.RunConverts.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.RunConverts_RunWorkerCompleted);
       this.RunConverts.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.RunConverts_ProgressChanged);
       // 
@@ -244,8 +244,8 @@ namespace ConvertMfgReports
       _Password = "";
 
       //strip username and password from command line.
-      int dataPathIndex = args.Length;
-      // dataPathIndex counts the arguments that are not /U or /P, and command-line mode needs at
+      int dataPathCount = args.Length;
+      // dataPathCount counts the arguments that are not /U or /P, and command-line mode needs at
       // least one. For example, {"/Ua", "/Pb", "x.srt"} gives 3 - 2 = 1. A .scc argument still
       // counts here even though the worker skips it. Credentials alone open the GUI.
       _bCLI = false;
@@ -256,15 +256,15 @@ namespace ConvertMfgReports
               if (arg.StartsWith("/U"))
               {
                   _Username = arg.Substring(2);
-                  dataPathIndex--;
+                  dataPathCount--;
               }
               if (arg.StartsWith("/P"))
               {
                   _Password = arg.Substring(2);
-                  dataPathIndex--;
+                  dataPathCount--;
               }
           }
-        if (dataPathIndex > 0)
+        if (dataPathCount > 0)
           _bCLI = true;
         }
 
@@ -279,7 +279,7 @@ namespace ConvertMfgReports
 						// handlers are built here. Otherwise the field would be null.
 						RunConverts = new System.ComponentModel.BackgroundWorker();
 						RunConverts.WorkerReportsProgress = true;
-						RunConverts.DoWork += new System.ComponentModel.DoWorkEventHandler(this.backgroundWorker1_DoWork);
+						RunConverts.DoWork += new System.ComponentModel.DoWorkEventHandler(this.RunConverts_DoWork);
 						RunConverts.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.RunConverts_RunWorkerCompleted);
 						RunConverts.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.RunConverts_ProgressChanged);
 
@@ -490,9 +490,9 @@ namespace ConvertMfgReports
     /// </summary>
     private string GetProgramPath()
       {
-      using (RegistryKey rgstry = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Sage\\Line 50 Manufacturing\\Company"))
-        if (rgstry != null)
-          return rgstry.GetValue("ProgramFiles").ToString();
+      using (RegistryKey companyKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Sage\\Line 50 Manufacturing\\Company"))
+        if (companyKey != null)
+          return companyKey.GetValue("ProgramFiles").ToString();
         else
           return "";
       }
@@ -645,7 +645,7 @@ namespace ConvertMfgReports
     /// Skips /U, /P and .scc arguments. Every other argument is converted in turn and its message
     /// reported.
     /// </summary>
-    private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+    private void RunConverts_DoWork(object sender, DoWorkEventArgs e)
       {
       foreach (string path in _args)
         {

@@ -34,8 +34,8 @@ namespace Sage.Reporting.Conversion.GenericRep
         /// <param name="report">An IReport representing the already converted report.</param>
         public void FinalizeConversion(IReport report)
         {
-            object columnName;
-            PropertyInfo nameProperty;
+            object defaultValue;
+            PropertyInfo typeProperty;
 
             foreach(IPage page in report.Pages)
             {
@@ -67,16 +67,16 @@ namespace Sage.Reporting.Conversion.GenericRep
 
             foreach(ICriterion criterion in report.Criteria)
             {
-                columnName = criterion.DefaultValue;
+                defaultValue = criterion.DefaultValue;
 
                 // confirm type is between
-                nameProperty = columnName.GetType().GetProperty("Type");
+                typeProperty = defaultValue.GetType().GetProperty("Type");
 
-                if(nameProperty != null)
+                if(typeProperty != null)
                 {
                     // Reflection is used because the default value's type varies. Only objects
                     // that expose a Type property are reset, and the others are left untouched.
-                    nameProperty.SetValue(columnName, BetweenCriterionType.Default, null);
+                    typeProperty.SetValue(defaultValue, BetweenCriterionType.Default, null);
                 }
             }
         }
