@@ -378,10 +378,9 @@ namespace ConvertMfgReports
 				{
 					RepmapAccrepJoins(ref report);
 
-					string NewFilename = path;
 					// The output goes beside the source with the extension replaced, e.g.
 					// C:\R\x.srt becomes C:\R\x.report.
-					NewFilename = System.IO.Path.ChangeExtension(NewFilename, "report");
+					string NewFilename = System.IO.Path.ChangeExtension(path, "report");
                     report.Flags |= ReportFlags.EmbedData;
 					Sage.Reporting.Engine.Model.ReportFile.SaveToFile(report, NewFilename);
 					if (!_bNoUI)

@@ -461,8 +461,6 @@ namespace ConvertMfgReports
       int reportType = rptFile.ReadByte();
       rptFile.Close();
       // output the directory, file name and report type to the report type file.
-      string filename = Path.GetFileName(path);
-      string dir = Path.GetDirectoryName(path);
       ReportTypeFile.WriteLine("{1},{0},{2}", Path.GetFileNameWithoutExtension(path), Path.GetDirectoryName(path), reportType);
       }
 
@@ -756,10 +754,9 @@ namespace ConvertMfgReports
               return "File "+Path.ChangeExtension(path, ext)+" already exists";
               }
             }
-          string ConvertedPath = path;
           // The output sits beside the source with its extension replaced. For example,
           // "C:\Rep\sales.srt" of type Layout gives "C:\Rep\sales.layout".
-          ConvertedPath = Path.ChangeExtension(ConvertedPath, ext);
+          string ConvertedPath = Path.ChangeExtension(path, ext);
           RetReport.Flags = RetReport.Flags | ReportFlags.ReportDesignerConversion;
           ReportFile.SaveToFile(RetReport, ConvertedPath);
           return "Converted: " + path;
